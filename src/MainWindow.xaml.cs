@@ -1,7 +1,12 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -15,9 +20,9 @@ namespace DriverInformation
 {
     public partial class MainWindow
     {
-        private const string serverBase = "https://profiles.example";
-        private const string profileBase = "https://profiles.example/profiles/";
-        private const string pictureBase = "https://profiles.example/pictures/";
+        private static readonly string serverBase = ConfigurationManager.AppSettings["ServerBase"];
+        private static readonly string profileBase = serverBase + "/profiles/";
+        private static readonly string pictureBase = serverBase + "/pictures/";
 
         private readonly SdkWrapper sdkWrapper;
         private bool? connected;
@@ -253,6 +258,10 @@ namespace DriverInformation
                 {
                     this.LoadImage(serverBase + pictureUrl);
                 }
+                else
+                {
+                    this.imageBox.Source = null;
+                }
             }
             else
             {
@@ -294,6 +303,79 @@ namespace DriverInformation
         private void RemoveButton_Click(object sender, RoutedEventArgs e)
         {
             this.RemoveDriver();
+        }
+
+        private async void UploadDriver()
+        {
+            var driverData = new
+            {
+                firstName = this.firstNameTextBox.Text,
+                lastName = this.lastNameTextBox.Text,
+                suffix = this.suffixTextBox.Text,
+                country = this.countryComboBox.Text,
+                hometown = this.homeTownTextBox.Text,
+                birthdate = this.birthDateDatePicker.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "2001-01-01",
+                team = this.teamTextBox.Text,
+                header = this.headerTextBox.Text,
+                info = this.infoTextBox.Text,
+                bio = this.bioTextBox.Text,
+                latestNews = this.latestNewsTextBox.Text,
+                website = this.websiteTextBox.Text,
+                youtube = this.youtubeTextBox.Text,
+                twitter = this.twitterTextBox.Text,
+                twitch = this.twitchTextBox.Text,
+                facebook = this.facebookTextBox.Text
+            };
+            var picture = this.imageBox.Source == null ? null : this.RenderPicture();
+
+            using (var client = new HttpClient())
+            {
+                try
+                {
+                    var profileContent = new StringContent(JsonConvert.SerializeObject(driverData), Encoding.UTF8, "application/json");
+                    var response = await client.PutAsync(new Uri(profileBase + this.DriverId.ToString()), profileContent).ConfigureAwait(true); // Force main thread
+
+                    response.Dispose();
+
+                    if (picture == null)
+                    {
+                        response = await client.DeleteAsync(new Uri(pictureBase + this.DriverId.ToString())).ConfigureAwait(true);
+                    }
+                    else
+                    {
+                        var pictureContent = new ByteArrayContent(picture);
+                        pictureContent.Headers.ContentType = new MediaTypeHeaderValue("image/png");
+                        response = await client.PutAsync(new Uri(pictureBase + this.DriverId.ToString()), pictureContent).ConfigureAwait(true);
+                    }
+
+                    response.Dispose();
+                }
+                catch (HttpRequestException)
+                {
+                }
+            }
+
+            this.ReadDriverData();
+        }
+
+        private byte[] RenderPicture()
+        {
+            var visual = new DrawingVisual();
+            using (var context = visual.RenderOpen())
+            {
+                context.PushTransform(this.imageBox.RenderTransform);
+                context.DrawImage(this.imageBox.Source, new Rect(0, 0, this.imageBox.Width, this.imageBox.Height));
+            }
+
+            var bitmap = new RenderTargetBitmap((int)this.imageBorder.Width, (int)this.imageBorder.Height, 96, 96, PixelFormats.Pbgra32);
+            bitmap.Render(visual);
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
+            using (var stream = new MemoryStream())
+            {
+                encoder.Save(stream);
+                return stream.ToArray();
+            }
         }
 
         private async void RemoveDriver()
