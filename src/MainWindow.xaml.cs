@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -213,20 +214,26 @@ namespace DriverInformation
 
         private async void ReadDriverData()
         {
+            var driverId = this.DriverId;
+            dynamic driverData;
             try
             {
                 using (var httpClient = new HttpClient())
                 {
                     var driverDataJsonString = await httpClient.GetStringAsync(new Uri(profileBase + this.DriverId.ToString()));
-                    this.DriverData = JsonConvert.DeserializeObject(driverDataJsonString);
+                    driverData = JsonConvert.DeserializeObject(driverDataJsonString);
                 }
             }
-            catch (HttpRequestException)
+            catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException || exception is JsonException)
             {
-                this.DriverData = null;
+                driverData = null;
             }
 
-            this.DisplayDriverData();
+            if (driverId == this.DriverId)
+            {
+                this.DriverData = driverData;
+                this.DisplayDriverData();
+            }
         }
 
         private void DisplayDriverData()
@@ -350,7 +357,7 @@ namespace DriverInformation
 
                     response.Dispose();
                 }
-                catch (HttpRequestException)
+                catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException)
                 {
                 }
             }
@@ -388,7 +395,7 @@ namespace DriverInformation
 
                     response.Dispose();
                 }
-                catch (HttpRequestException)
+                catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException)
                 {
                 }
             }
