@@ -58,7 +58,7 @@ namespace DriverInformation
             this.sdkWrapper.Start();
         }
 
-        private void MetroWindow_Closing(object sender, CancelEventArgs e)
+        private void MainWindow_Closing(object sender, CancelEventArgs e)
         {
             this.sdkWrapper.Stop();
         }
