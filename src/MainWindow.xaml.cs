@@ -78,8 +78,8 @@ namespace DriverInformation
             }
             catch (YamlQuery.YamlQueryException)
             {
-                this.DriverId = (int?)default;
-                this.DriverCarIdx = (int?)default;
+                this.DriverId = default;
+                this.DriverCarIdx = default;
                 this.DriverName = string.Empty;
             }
         }
@@ -252,8 +252,8 @@ namespace DriverInformation
                 this.teamTextBox.Text = (string)this.DriverData.team;
                 this.headerTextBox.Text = (string)this.DriverData.header;
                 this.infoTextBox.Text = (string)this.DriverData.info;
-                this.bioTextBox.Text = (string)this.DriverData.bio.ToString();
-                this.latestNewsTextBox.Text = (string)this.DriverData.latestNews.ToString();
+                this.bioTextBox.Text = this.DriverData.bio.ToString();
+                this.latestNewsTextBox.Text = this.DriverData.latestNews.ToString();
                 this.websiteTextBox.Text = (string)this.DriverData.website;
                 this.youtubeTextBox.Text = (string)this.DriverData.youtube;
                 this.twitterTextBox.Text = (string)this.DriverData.twitter;
